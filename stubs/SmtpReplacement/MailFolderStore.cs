@@ -34,7 +34,9 @@ public class MailFolderStore(string mailFolder) : MessageStore
         {
             var file = Path.Combine(Directory.CreateDirectory(Path.Combine(mailFolder, recipient.AsAddress())).FullName,
                 Guid.NewGuid() + ".eml");
-            await File.WriteAllBytesAsync(file, buffer.ToArray(), cancellationToken);
+            // Written under another name first, so that a reader never sees half a message.
+            await File.WriteAllBytesAsync(file + ".part", buffer.ToArray(), cancellationToken);
+            File.Move(file + ".part", file);
             Console.WriteLine($"Saved {file}");
         }
         return SmtpResponse.Ok;
