@@ -30,12 +30,13 @@ public class MailFolderStore(string mailFolder) : MessageStore
     public override async Task<SmtpResponse> SaveAsync(ISessionContext context, IMessageTransaction transaction,
         ReadOnlySequence<byte> buffer, CancellationToken cancellationToken)
     {
+        var message = buffer.ToArray();
         foreach (var recipient in transaction.To)
         {
             var file = Path.Combine(Directory.CreateDirectory(Path.Combine(mailFolder, recipient.AsAddress())).FullName,
                 Guid.NewGuid() + ".eml");
             // Written under another name first, so that a reader never sees half a message.
-            await File.WriteAllBytesAsync(file + ".part", buffer.ToArray(), cancellationToken);
+            await File.WriteAllBytesAsync(file + ".part", message, cancellationToken);
             File.Move(file + ".part", file);
             Console.WriteLine($"Saved {file}");
         }
