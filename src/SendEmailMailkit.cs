@@ -53,8 +53,8 @@ namespace Samba.Modules.Email
             // value will not be found.
             string accountEmailAddress = actionData.GetAsString("AccountEmailAdddress");
             string password = actionData.GetAsString("Password");
-            string sMTPServerAddress = actionData.GetAsString("SMTPServerAddress");
-            int sMTPPort = actionData.GetAsInteger("SMTPPort");
+            string smtpServerAddress = actionData.GetAsString("SMTPServerAddress");
+            int smtpPort = actionData.GetAsInteger("SMTPPort");
             bool useSSL = actionData.GetAsBoolean("UseSSL", false);
             string recipientAddress = actionData.GetAsString("RecipientAddress");
             string cc = actionData.GetAsString("CC");
@@ -73,7 +73,7 @@ namespace Samba.Modules.Email
             // Fire-and-forget means the rule engine moves on before the mail is sent, so the
             // automation command runs later on whatever thread finishes the send, and only after a
             // successful send.
-            Util.Email.SendEmailAsync(accountEmailAddress, password, sMTPServerAddress, sMTPPort, useSSL,
+            Util.Email.SendEmailAsync(accountEmailAddress, password, smtpServerAddress, smtpPort, useSSL,
                 recipientAddress, cc, bcc, fromAddressOverride, subject, 
                 messageBody, messageBodyIsHTML, attachmentFileName, deleteAttachmentAfterSending,
                 () => ExecuteAutomationCommand(appState, automationCommandName, automationCommandValue))
