@@ -12,7 +12,7 @@ namespace Samba.Modules.Email.Util
         public static async Task SendEmailAsync(
             string emailAddress, string password, string serverAddress, int serverPort, bool useSsl,
             string recipientAddress, string cc, string bcc, string fromAddressOverride, string subject, 
-            string messageBody, bool messageBodyIsHtml, string attatchmentFileName, bool deleteAttachmentAfterSending,
+            string messageBody, bool messageBodyIsHtml, string attachmentFileName, bool deleteAttachmentAfterSending,
             Action automationCommand)
         {
             // A blank or non-numeric port setting yields 0, so the send is abandoned and logged
@@ -65,15 +65,15 @@ namespace Samba.Modules.Email.Util
 
             // A named attachment that does not exist aborts the whole send rather than mailing
             // without it.
-            if (!string.IsNullOrEmpty(attatchmentFileName))
+            if (!string.IsNullOrEmpty(attachmentFileName))
             {
-                if (File.Exists(attatchmentFileName))
+                if (File.Exists(attachmentFileName))
                 {
-                    bodyBuilder.Attachments.Add(attatchmentFileName);
+                    bodyBuilder.Attachments.Add(attachmentFileName);
                 }
                 else
                 {
-                    ExceptionReporter.Logger.Log($"Send Email Error: File {attatchmentFileName} not found.  Unable to attach file to email.  Send aborted.");
+                    ExceptionReporter.Logger.Log($"Send Email Error: File {attachmentFileName} not found.  Unable to attach file to email.  Send aborted.");
                     return;
                 }
             }
@@ -91,10 +91,10 @@ namespace Samba.Modules.Email.Util
                 }
 
                 // Deletion follows a successful send only; a failed send keeps the file.
-                if (deleteAttachmentAfterSending && !string.IsNullOrEmpty(attatchmentFileName))
+                if (deleteAttachmentAfterSending && !string.IsNullOrEmpty(attachmentFileName))
                 {
                     //Delete the attachment file after sending
-                    File.Delete(attatchmentFileName);
+                    File.Delete(attachmentFileName);
                 }
 
                 // Runs inside the try, so an exception from the command is logged here too.
