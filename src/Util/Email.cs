@@ -38,8 +38,7 @@ namespace Samba.Modules.Email.Util
 
             if (!string.IsNullOrEmpty(cc))
             {
-                string[] cCs = cc.Replace(" ", "").Split(',');
-                foreach (var recipient in cCs)
+                foreach (var recipient in cc.Replace(" ", "").Split(','))
                 {
                     message.Cc.Add(MailboxAddress.Parse(recipient));
                 }
@@ -47,8 +46,7 @@ namespace Samba.Modules.Email.Util
 
             if (!string.IsNullOrEmpty(bcc))
             {
-                string[] bCCs = bcc.Replace(" ","").Split(',');
-                foreach (var recipient in bCCs)
+                foreach (var recipient in bcc.Replace(" ","").Split(','))
                 {
                     message.Bcc.Add(MailboxAddress.Parse(recipient));
                 }
